@@ -609,6 +609,7 @@ namespace Syvetix.EFP
             {
                 if (form["VendorID"].ToString() == vendorId)
                 {
+                    Convert1099Fields(form);
                     writer.WriteStartElement(nodeName);
                     foreach (string key in form.Keys)
                     {
