@@ -57,6 +57,7 @@ namespace DataProviderToXml.Tests
             var document = Export(json, "1099");
             Assert.Equal("ACME", Value(document, "//Company1099Info/PayerNameControl"));
             Assert.Equal("TCC42", Value(document, "//Company1099Info/TransmitterControlCode"));
+            Assert.Null(document.XPathSelectElement("/NewDataSet/Company/PayerNameControl | /NewDataSet/Company/TransmitterControlCode"));
 
             Assert.Null(Export(json).XPathSelectElement("//Company1099Info/TransmitterControlCode"));
         }

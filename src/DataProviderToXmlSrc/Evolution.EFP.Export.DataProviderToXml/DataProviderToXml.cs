@@ -194,7 +194,7 @@ namespace Syvetix.EFP
             foreach (string key in data.Keys)
             {
                 if (!keys.Contains(key) && !nodesFor940.Contains(key) && !nodesFor941.Contains(key) && !nodesForNewHire.Contains(key)
-                    && !nodesForFederalW2.Contains(key) && !nodesForCanada.Contains(key))
+                    && !nodesForFederalW2.Contains(key) && !nodesForCanada.Contains(key) && !nodesFor1099.Contains(key))
                 {
                     if (!key.StartsWith("Contact") && !key.StartsWith("Credit") && !key.StartsWith("Payment") && !key.StartsWith("PaidPreparer")
                         && !key.StartsWith("ReturnSigner") && !key.StartsWith("Liability") && !key.StartsWith("CCRATrans"))
