@@ -652,10 +652,9 @@ namespace Syvetix.EFP
                             if (key.StartsWith(infoPrefix))
                             {
                                 var code = key.Substring(infoPrefix.Length);
-                                var amount = GetFormattedString(slip[key]);
-                                if (amount != null)
+                                if (value != null)
                                 {
-                                    infoAmounts.Add(code, amount);
+                                    infoAmounts.Add(code, value);
                                 }
                             }
                             else if (value != null)
